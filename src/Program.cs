@@ -111,9 +111,7 @@ namespace FilePartRewriter
 				return;
 			}
 
-			// The sum is uint arithmetic, so an address near the top of the range can wrap and
-			// pass this check.
-			if ((BlockAddr + BlockSize) > fs.Length)
+			if (((long)BlockAddr + BlockSize) > fs.Length)
 			{
 				Console.WriteLine("Skipping file " + path + ", since it's insertion will increase container size.");
 				fs.Close();
@@ -135,9 +133,9 @@ namespace FilePartRewriter
 			while (p2.EndsWith("\\") || p2.EndsWith("/"))
 				p2 = p2.Remove(p2.Length - 1);
 
-			// Always joins with a backslash, after trimming separators from both sides of the
-			// join.
-			return p1 + "\\" + p2;
+			// Joins with the platform's directory separator, after trimming separators from both
+			// sides of the join.
+			return p1 + Path.DirectorySeparatorChar + p2;
 		}
 		public byte[] HexStringToByteFastest(string hex, int extend_to_this_amount_of_characters = 0)
 		{
