@@ -33,8 +33,7 @@ namespace FilePartRewriter
 				string line = text_lines[i].TrimStart();
 				if (string.IsNullOrEmpty(line) || line.StartsWith("#"))
 					continue;
-				InsertionRule rule = new InsertionRule(line);
-				table.Add(rule);
+				table.Add(new InsertionRule(line));
 			}
 
 			/// Actually processing rules
@@ -159,7 +158,7 @@ namespace FilePartRewriter
 		}
 		public int GetHexVal(char hex)
 		{
-			int val = (int)hex;
+			int val = hex;
 			// Maps '0'-'9', 'A'-'F' and 'a'-'f' by ASCII offset; any other character yields a
 			// wrong value without an error.
 			return val - (val < 58 ? 48 : (val < 97 ? 55 : 87));
